@@ -80,13 +80,15 @@ namespace PeakVRHavocInstaller.Tests
         /// <summary>Sets Steam's per-user path in Mono's registry for one run, then puts back what was there.</summary>
         public static void WithSteamPath(string path, Action run)
         {
-            bool existed; using (RegistryKey k = Registry.CurrentUser.OpenSubKey(SteamKey)) existed = k != null;
+            // The topmost key that this run creates is deleted again afterwards.
+            string created = !Exists("Software\\Valve") ? "Software\\Valve" : !Exists(SteamKey) ? SteamKey : null;
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(SteamKey))
             {
                 object old = k.GetValue("SteamPath"); SetSteamPath(k, path);
-                try { run(); } finally { if (existed) SetSteamPath(k, old); else Registry.CurrentUser.DeleteSubKeyTree(SteamKey); }
+                try { run(); } finally { if (created == null) SetSteamPath(k, old); else Registry.CurrentUser.DeleteSubKeyTree(created); }
             }
         }
+        static bool Exists(string key) { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key)) return k != null; }
         static void SetSteamPath(RegistryKey k, object value) { if (value == null) k.DeleteValue("SteamPath", false); else k.SetValue("SteamPath", value); }
 
         public void Dispose() { Form?.Dispose(); Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); Directory.Delete(Scratch, true); }

@@ -45,8 +45,8 @@ namespace PeakVRHavocInstaller.Tests
             using (Driver d = new Driver())
             {
                 d.Chosen = d.Game();
-                d.PathText = ""; d.Click("Browse", DialogResult.Cancel);
-                Assert.Equal("", d.PathText); Assert.StartsWith("PEAK not found", d.Status);
+                d.PathText = ""; string status = d.Status; d.Click("Browse", DialogResult.Cancel);
+                Assert.Equal("", d.PathText); Assert.Equal(status, d.Status);
                 d.Click("Browse", DialogResult.OK);
                 Assert.Equal(d.Chosen, d.PathText); Assert.Equal("Folder selected / Install or update the VR mod when you're ready.", d.Status);
             }
