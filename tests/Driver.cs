@@ -21,6 +21,7 @@ namespace PeakVRHavocInstaller.Tests
     sealed class Driver : IDisposable
     {
         const string SteamKey = "Software\\Valve\\Steam";
+        public const string Settings = "BepInEx/config/com.pelderel.PeakVR.cfg";
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
         public readonly string Scratch = Path.Combine(Path.GetTempPath(), "peakvr-" + Guid.NewGuid().ToString("N"));
         public readonly List<string> Messages = new List<string>();

@@ -6,7 +6,7 @@ namespace PeakVRHavocInstaller.Tests
 {
     public class ModTests
     {
-        const string Plugin = "BepInEx/plugins/PeakVR-Havoc/com.pelderel.PeakVR.dll", Preloader = "BepInEx/patchers/LCVR.Preload.dll", Settings = "BepInEx/config/com.pelderel.PeakVR.cfg";
+        const string Plugin = "BepInEx/plugins/PeakVR-Havoc/com.pelderel.PeakVR.dll", Preloader = "BepInEx/patchers/LCVR.Preload.dll";
         static string Payload(string file) => File.ReadAllText(Path.Combine(Driver.Stubs, "payload", file));
 
         [Fact]
@@ -51,7 +51,7 @@ namespace PeakVRHavocInstaller.Tests
                 string backup = Assert.Single(Directory.GetDirectories(d.Backups));
                 Assert.False(File.Exists(Path.Combine(game, Plugin))); Assert.Equal(plugin, File.ReadAllText(Path.Combine(backup, Plugin)));
                 Assert.False(File.Exists(Path.Combine(game, Preloader))); Assert.True(File.Exists(Path.Combine(backup, Preloader)));
-                Assert.True(File.Exists(Path.Combine(game, Settings))); Assert.True(File.Exists(Path.Combine(game, "BepInEx/plugins/PeakVR-Havoc/peakvr")));
+                Assert.True(File.Exists(Path.Combine(game, Driver.Settings))); Assert.True(File.Exists(Path.Combine(game, "BepInEx/plugins/PeakVR-Havoc/peakvr")));
                 Assert.Equal("PEAK VR Mod removed / Plugin removed; shared assets, other mods and game saves retained.", d.Status);
                 Assert.Equal("Mod files removed. Shared dependencies were retained. Backup: " + backup, d.Messages[2]);
             }
@@ -65,7 +65,7 @@ namespace PeakVRHavocInstaller.Tests
                 string game = d.Game(); File.WriteAllText(Path.Combine(game, Preloader), "another build");
                 d.Click("Uninstall mod", DialogResult.Yes, DialogResult.No);
                 string backup = Assert.Single(Directory.GetDirectories(d.Backups));
-                Assert.False(File.Exists(Path.Combine(game, Settings))); Assert.True(File.Exists(Path.Combine(backup, Settings)));
+                Assert.False(File.Exists(Path.Combine(game, Driver.Settings))); Assert.True(File.Exists(Path.Combine(backup, Driver.Settings)));
                 Assert.Equal("another build", File.ReadAllText(Path.Combine(game, Preloader))); Assert.False(File.Exists(Path.Combine(backup, Preloader)));
             }
         }

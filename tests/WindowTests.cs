@@ -87,7 +87,7 @@ namespace PeakVRHavocInstaller.Tests
         {
             using (Driver d = new Driver())
             {
-                string cfg = Path.Combine(d.Game(), "BepInEx", "config", "com.pelderel.PeakVR.cfg"), before = File.ReadAllText(cfg);
+                string cfg = Path.Combine(d.Game(), Driver.Settings), before = File.ReadAllText(cfg);
                 d.Click("Reset launch choice");
                 Assert.Equal(before.Replace("Ask Launch Mode = false", "Ask Launch Mode = true").Replace("Start Vanilla = true", "Start Vanilla = false"), File.ReadAllText(cfg));
                 Assert.Equal("Launch preference reset / Open PEAK from Steam to choose a mode again.", d.Status);
@@ -99,7 +99,7 @@ namespace PeakVRHavocInstaller.Tests
         {
             using (Driver d = new Driver())
             {
-                string game = d.Game(), cfg = Path.Combine(game, "BepInEx", "config", "com.pelderel.PeakVR.cfg");
+                string game = d.Game(), cfg = Path.Combine(game, Driver.Settings);
                 File.Delete(cfg); d.Click("Reset launch choice");
                 Assert.False(File.Exists(cfg)); Assert.StartsWith("Launch preference reset", d.Status);
 
