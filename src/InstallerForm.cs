@@ -240,8 +240,8 @@ namespace PeakVRHavocInstaller
             // folder, then the per-user registry path (stored with forward slashes), then the
             // machine-wide install path.
             List<string> roots=new List<string>(); string pf86=Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86); AddRoot(roots,Path.Combine(pf86,"Steam"));
-            try { RegistryKey k=Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam"); if(k!=null) AddRoot(roots,Convert.ToString(k.GetValue("SteamPath")).Replace('/','\\')); } catch {}
-            try { RegistryKey k=Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Valve\\Steam"); if(k!=null) AddRoot(roots,Convert.ToString(k.GetValue("InstallPath"))); } catch {}
+            try { using(RegistryKey k=Registry.CurrentUser.OpenSubKey("Software\\Valve\\Steam")) if(k!=null) AddRoot(roots,Convert.ToString(k.GetValue("SteamPath")).Replace('/','\\')); } catch {}
+            try { using(RegistryKey k=Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Valve\\Steam")) if(k!=null) AddRoot(roots,Convert.ToString(k.GetValue("InstallPath"))); } catch {}
             foreach(string root in roots)
             {
                 string candidate=Path.Combine(root,"steamapps","common","PEAK"); if(File.Exists(Path.Combine(candidate,"PEAK.exe"))) return candidate;
