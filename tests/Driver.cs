@@ -31,7 +31,7 @@ namespace PeakVRHavocInstaller.Tests
         public Driver(bool open = true) { Directory.CreateDirectory(Scratch); Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Scratch, "data")); if (open) Open(); }
         public void Open() { Form = new InstallerForm(); Form.Show(); }
         public string Backups => Path.Combine(Scratch, "data", "BelviTo", "PEAKVR", "Removed");
-        public string PathText { get => All(Form).OfType<TextBox>().Single().Text; set => All(Form).OfType<TextBox>().Single().Text = value; }
+        public string PathText { get => Field<TextBox>("gamePath").Text; set => Field<TextBox>("gamePath").Text = value; }
         public string Status => Field<Label>("statusTitle").Text + " / " + Field<Label>("statusDetail").Text;
         public int Progress => Field<ModernProgress>("progress").Value;
         T Field<T>(string name) => (T)typeof(InstallerForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
