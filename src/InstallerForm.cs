@@ -114,7 +114,7 @@ namespace PeakVRHavocInstaller
                 string oldPlugin=Path.Combine(target,"BepInEx\\plugins\\PeakVR-Havoc\\com.pelderel.PeakVR.dll");
                 // The old plugin is copied out before extraction overwrites it. This only happens
                 // when it exists, and it goes into a fresh backup folder.
-                if(File.Exists(oldPlugin)) { string update=BackupRoot(); string copy=Path.Combine(update,"BepInEx\\plugins\\PeakVR-Havoc\\com.pelderel.PeakVR.dll"); Directory.CreateDirectory(Path.GetDirectoryName(copy)); File.Copy(oldPlugin,copy,false); }
+                if(File.Exists(oldPlugin)) { string backup=BackupRoot(); string copy=Path.Combine(backup,"BepInEx\\plugins\\PeakVR-Havoc\\com.pelderel.PeakVR.dll"); Directory.CreateDirectory(Path.GetDirectoryName(copy)); File.Copy(oldPlugin,copy,false); }
                 ExtractPayload(target);
                 progress.Value=100; SetStatus("Installation complete","Start SteamVR, then launch PEAK normally through Steam.");
                 MessageBox.Show(this,"PEAK VR Mod v1.0 is installed.\r\n\r\nStart SteamVR, then launch PEAK normally through Steam.","Installation complete",MessageBoxButtons.OK,MessageBoxIcon.Information);
