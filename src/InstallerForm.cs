@@ -57,7 +57,7 @@ namespace PeakVRHavocInstaller
 
             CardPanel card = new CardPanel(); card.Left=30; card.Top=158; card.Width=760; card.Height=230;
             Label h = NewLabel("Install location", 24, 18, 300, 25, 11, text, true); h.Parent=card;
-            Label useStatus = NewLabel("PEAK was detected automatically", 474, 20, 258, 21, 8.5F, muted, false); useStatus.TextAlign=ContentAlignment.MiddleRight; useStatus.Parent=card;
+            Label detectedNote = NewLabel("PEAK was detected automatically", 474, 20, 258, 21, 8.5F, muted, false); detectedNote.TextAlign=ContentAlignment.MiddleRight; detectedNote.Parent=card;
             Panel field = new Panel(); field.Left=24; field.Top=52; field.Width=550; field.Height=36; field.BackColor=Color.FromArgb(54,70,84); field.Parent=card;
             gamePath.Left=1; gamePath.Top=1; gamePath.Width=548; gamePath.Height=34; gamePath.BorderStyle=BorderStyle.None; gamePath.BackColor=Color.FromArgb(11,18,25); gamePath.ForeColor=Color.FromArgb(227,235,241); gamePath.Font=new Font("Segoe UI",10F); gamePath.Text = FindPeak() ?? ""; gamePath.Padding=new Padding(8,8,8,0);
             field.Controls.Add(gamePath);
