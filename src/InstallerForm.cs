@@ -36,11 +36,10 @@ namespace PeakVRHavocInstaller
         {
             try
             {
-                Assembly a = Assembly.GetExecutingAssembly();
                 // The image is copied into a new Bitmap because an Image from FromStream needs its
                 // stream kept open. The copy outlives the disposed stream. A missing resource
                 // simply leaves the logo empty.
-                using (Stream s = a.GetManifestResourceStream("PeakVRHavoc.Logo.png"))
+                using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("PeakVRHavoc.Logo.png"))
                     if (s != null) using (Image img = Image.FromStream(s)) logo.Image = new Bitmap(img);
             }
             catch { }
@@ -124,8 +123,7 @@ namespace PeakVRHavocInstaller
         }
         static void ExtractPayload(string target)
         {
-            Assembly asm=Assembly.GetExecutingAssembly();
-            using(Stream payload=asm.GetManifestResourceStream("PeakVRHavoc.Payload.zip"))
+            using(Stream payload=Assembly.GetExecutingAssembly().GetManifestResourceStream("PeakVRHavoc.Payload.zip"))
             {
                 if(payload==null) throw new InvalidOperationException("Installer payload is missing.");
                 using(ZipArchive archive=new ZipArchive(payload, ZipArchiveMode.Read))
